@@ -1121,8 +1121,9 @@ namespace ProxyCam
 				finally
 				{
 					// Exceptions from releasing are caught below and turn the result into false.
-					Marshal.ReleaseComObject(comStream);
-					Marshal.ReleaseComObject(resources);
+					// Only COM objects are released: under Mono the device objects are managed ones.
+					if (Marshal.IsComObject(comStream)) Marshal.ReleaseComObject(comStream);
+					if (Marshal.IsComObject(resources)) Marshal.ReleaseComObject(resources);
 				}
 			}
 			catch (Exception ex)
