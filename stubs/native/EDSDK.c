@@ -182,7 +182,6 @@ static void blur(unsigned char *img, int n, int step, int lines, int linestep, i
 static void draw(const Camera *c, unsigned char *grey)
 {
     int r = abs(c->lens - c->focus);
-    if (r > 60) r = 60;
     for (int y = 0; y < H; y++)
         for (int x = 0; x < W; x++) {
             int inside = x >= W / 4 && x < 3 * W / 4 && y >= H / 4 && y < 3 * H / 4;
