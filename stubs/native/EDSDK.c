@@ -177,7 +177,7 @@ static void blur(unsigned char *img, int n, int step, int lines, int linestep, i
     }
 }
 
-/* The scene: flat grey, with a pattern of 8-pixel blocks over the middle half of the frame,
+/* The scene: flat grey, with a pattern of 32-pixel blocks over the middle half of the frame,
    blurred by one pixel for each position between the lens and the focus position. */
 static void draw(const Camera *c, unsigned char *grey)
 {
@@ -185,7 +185,7 @@ static void draw(const Camera *c, unsigned char *grey)
     for (int y = 0; y < H; y++)
         for (int x = 0; x < W; x++) {
             int inside = x >= W / 4 && x < 3 * W / 4 && y >= H / 4 && y < 3 * H / 4;
-            unsigned hash = (unsigned)(x / 8) * 73856093u ^ (unsigned)(y / 8) * 19349663u;
+            unsigned hash = (unsigned)(x / 32) * 73856093u ^ (unsigned)(y / 32) * 19349663u;
             grey[y * W + x] = !inside ? 128 : (hash >> 7) & 1 ? 200 : 56;
         }
     if (r > 0) {
