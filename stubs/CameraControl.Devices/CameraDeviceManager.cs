@@ -28,11 +28,11 @@ namespace CameraControl.Devices
             int canonIndex = 0;
             foreach (RigCamera cam in Rig.Read())
             {
-                if (cam.Has("wpd") || cam.Has("net")) continue;
+                if (cam.Has("wpd")) continue;
                 bool canon = cam.Model.StartsWith("Canon");
-                // The EDSDK stand-in numbers the rig's Canons in the same order.
+                // The EDSDK stand-in numbers the rig's Canons that are not wpd, in the same order.
                 int index = canon ? canonIndex++ : -1;
-                if (cam.Has("webcam") && !DetectWebcams) continue;
+                if (cam.Has("net") || (cam.Has("webcam") && !DetectWebcams)) continue;
                 if (ConnectedDevices.Exists(d => d.SerialNumber == cam.Serial)) continue;
                 ICameraDevice device = canon ? new CanonSDKBase(cam, index) : new RigCameraDevice(cam);
                 ConnectedDevices.Add(device);
