@@ -61,6 +61,12 @@ namespace PortableDeviceApiLib
     {
         private string[] _ids = DeviceIds();
 
+        /// <summary>The rig cameras that Windows Portable Devices lists: those with a usb device id.</summary>
+        internal static IEnumerable<RigCamera> Listed()
+        {
+            return Rig.Read().Where(c => c.UsbId != "-" && !c.Has("net"));
+        }
+
         /// <summary>With a null array gives the count; otherwise fills at most count ids.</summary>
         public void GetDevices(string[] pPnPDeviceIDs, ref uint pcPnPDeviceIDs)
         {
@@ -74,7 +80,7 @@ namespace PortableDeviceApiLib
 
         private static string[] DeviceIds()
         {
-            return Rig.Read().Where(c => c.UsbId != "-" && !c.Has("net")).Select(c => c.UsbId).ToArray();
+            return Listed().Select(c => c.UsbId).ToArray();
         }
     }
 
@@ -84,7 +90,7 @@ namespace PortableDeviceApiLib
 
         public void Open(string pszPnPDeviceID, IPortableDeviceValues pClientInfo)
         {
-            _camera = Rig.Read().FirstOrDefault(c => !c.Has("net") && string.Equals(c.UsbId, pszPnPDeviceID, StringComparison.OrdinalIgnoreCase));
+            _camera = PortableDeviceManagerClass.Listed().FirstOrDefault(c => string.Equals(c.UsbId, pszPnPDeviceID, StringComparison.OrdinalIgnoreCase));
             if (_camera == null) throw new COMException("No such device: " + pszPnPDeviceID);
         }
 
@@ -97,9 +103,9 @@ namespace PortableDeviceApiLib
         /// <summary>Carries out no command: the result holds E_NOTIMPL.</summary>
         public void SendCommand(uint dwFlags, IPortableDeviceValues pParameters, out IPortableDeviceValues ppResults)
         {
-            ppResults = new PortableDeviceTypesLib.PortableDeviceValuesClass();
-            var hr = new _tagpropertykey { fmtid = new Guid("F0422A9C-5DC8-4440-B5BD-5DF28835658A"), pid = 1005 };
-            ((PortableDeviceTypesLib.PortableDeviceValuesClass)ppResults).Set(hr, unchecked((int)0x80004001));
+            var results = new PortableDeviceTypesLib.PortableDeviceValuesClass();
+            results.Set(new _tagpropertykey { fmtid = new Guid("F0422A9C-5DC8-4440-B5BD-5DF28835658A"), pid = 1005 }, unchecked((int)0x80004001));
+            ppResults = results;
         }
 
         public void Close() { _camera = null; }
@@ -127,10 +133,11 @@ namespace PortableDeviceApiLib
         public void EnumObjects(uint flags, string parentId, IPortableDeviceValues filter, out IEnumPortableDeviceObjectIDs enumerator)
         {
             var children = new List<string>();
-            if (parentId == "DEVICE") children.Add(Storage);
-            else if (Directory.Exists(PathOf(parentId)))
+            string folder = parentId == "DEVICE" ? null : PathOf(parentId);
+            if (folder == null) children.Add(Storage);
+            else if (Directory.Exists(folder))
             {
-                var entries = Directory.GetFileSystemEntries(PathOf(parentId)).Select(Path.GetFileName).ToList();
+                var entries = Directory.GetFileSystemEntries(folder).Select(Path.GetFileName).ToList();
                 entries.Sort(StringComparer.Ordinal);
                 children.AddRange(entries.Select(e => parentId + "/" + e));
             }
