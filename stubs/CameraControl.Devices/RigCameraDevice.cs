@@ -20,6 +20,7 @@ namespace CameraControl.Devices.Others
         private bool _captureInSdRam = true;
         private bool _liveView;
         private int _number, _frame;
+        private readonly HashSet<object> _released = new HashSet<object>();
 
         internal RigCameraDevice(RigCamera rig)
         {
@@ -130,12 +131,13 @@ namespace CameraControl.Devices.Others
         public void TransferFile(object handle, string path)
         {
             CheckConnected();
+            if (_released.Contains(handle)) throw new InvalidOperationException("The handle was released");
             if (handle is byte[] data) File.WriteAllBytes(path, data);
             else File.Copy((string)handle, path, true);
         }
 
-        /// <summary>A handle holds nothing that outlives it: the garbage collector frees it.</summary>
-        public void ReleaseResurce(object handle) { }
+        /// <summary>Lets the handle go: it can no longer be transferred.</summary>
+        public void ReleaseResurce(object handle) { _released.Add(handle); }
 
         public void StartLiveView() { CheckConnected(); _liveView = true; }
 
