@@ -98,11 +98,19 @@ public class PartsTests
         using var rig = new Rig(Nikon);
         string target = Path.Combine(rig.Folder, "shot.jpg");
         var replies = RunningProgram.Replies(RunningProgram.Run(ProxyCam005, rig,
-            "ping", "list", "connect", "capture " + target, "capture", "what", "exit"));
+            "ping", "connect", "capture " + target, "connect", "capture", "list", "what", "exit"));
         string temp = Path.Combine(rig.Temp, "DSC_0002.JPG");
-        Assert.Equal(new[] { "PROXY_STARTED", "PONG", "CAMERA:Nikon D750|3012345", "LIST_DONE", "CONNECTING...", "CONNECTED:Nikon D750",
-            "CAPTURING...", "SUCCESS:" + target, "CAPTURING...", "SUCCESS:" + temp, "UNKNOWN_COMMAND" }, replies);
+        Assert.Equal(new[] { "PROXY_STARTED", "PONG", "CONNECTING...", "CONNECTED:Nikon D750", "CAPTURING...", "SUCCESS:" + target,
+            "CONNECTING...", "CONNECTED:Nikon D750", "CAPTURING...", "SUCCESS:" + temp, "CAMERA:Nikon D750|3012345", "LIST_DONE",
+            "UNKNOWN_COMMAND" }, replies);
         Assert.True(RunningProgram.IsJpeg(target));
         Assert.True(RunningProgram.IsJpeg(temp));
+    }
+
+    [Fact]
+    public void ProxyCam005ReportsAPictureThatCouldNotBeTransferredAndEndsWithItsInput()
+    {
+        using var rig = new Rig(Nikon);
+        Assert.Equal("CAPTURE_ERROR:File not found " + Path.Combine(rig.Folder, "DSC_0001.JPG"), RunningProgram.CaptureWithoutTempFolder(ProxyCam005, rig));
     }
 }

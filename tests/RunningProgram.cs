@@ -74,6 +74,15 @@ sealed class RunningProgram : IDisposable
         return program.Finish();
     }
 
+    /// <summary>A proxy told to connect and capture with the rig's temp folder gone, then its input closed: its last reply.</summary>
+    public static string CaptureWithoutTempFolder(string exe, Rig rig)
+    {
+        Directory.Delete(rig.Temp);
+        using var program = new RunningProgram(exe, rig);
+        program.Send("connect", "capture");
+        return Replies(program.Finish(30))[^1];
+    }
+
     /// <summary>The protocol's replies: the output less the DEBUG and live-view frame lines.</summary>
     public static List<string> Replies(List<string> output) =>
         output.Where(l => !l.StartsWith("DEBUG:") && !l.StartsWith("LV:")).ToList();

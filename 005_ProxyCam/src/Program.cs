@@ -69,9 +69,9 @@ namespace ProxyCam
                 {
                     _commandQueue.Enqueue(line);
                 }
-                // End of input leaves _running true. After that, only an exception here or an
-                // "exit" command already queued stops the main loop.
                 Console.WriteLine("DEBUG: ReadInputLoop exited - stdin closed or null received");
+                // End of input stops the main loop once the commands already queued have run.
+                _commandQueue.Enqueue("exit");
             }
             catch (Exception ex) 
             { 
@@ -193,6 +193,9 @@ namespace ProxyCam
             if (_manager.ConnectedDevices.Count > 0)
             {
                 _camera = _manager.ConnectedDevices[0];
+                // Removing before adding keeps one subscription, after CameraConnected or an
+                // earlier connect.
+                _camera.PhotoCaptured -= _camera_PhotoCaptured;
                 _camera.PhotoCaptured += _camera_PhotoCaptured;
                 // Wait a bit more for session to properly open
                 try { Thread.Sleep(500); } catch {}
@@ -208,6 +211,7 @@ namespace ProxyCam
         private static void _manager_CameraConnected(ICameraDevice cameraDevice)
         {
             _camera = cameraDevice;
+            _camera.PhotoCaptured -= _camera_PhotoCaptured;
             _camera.PhotoCaptured += _camera_PhotoCaptured;
         }
 
@@ -331,9 +335,13 @@ namespace ProxyCam
                     }
                     catch {}
                     
-                    // When the source is missing or no target was given, the source path is still
-                    // reported as SUCCESS.
-                    if (!string.IsNullOrEmpty(targetPath) && System.IO.File.Exists(sourcePath))
+                    // A missing source (a failed transfer or no path) is an error. With no target,
+                    // the source path is reported as SUCCESS.
+                    if (!System.IO.File.Exists(sourcePath))
+                    {
+                        Console.WriteLine("CAPTURE_ERROR:File not found " + sourcePath);
+                    }
+                    else if (!string.IsNullOrEmpty(targetPath))
                     {
                         // Move first; fall back to Copy then Delete
                         bool moved = false;
