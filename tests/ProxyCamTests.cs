@@ -104,6 +104,13 @@ public class ProxyCamTests
     }
 
     [Fact]
+    public void CaptureReportsAPictureThatCouldNotBeTransferredAndTheProxyEndsWithItsInput()
+    {
+        using var rig = new Rig(NikonD750);
+        Assert.Equal("CAPTURE_ERROR:File not found " + Path.Combine(rig.Folder, "DSC_0001.JPG"), RunningProgram.CaptureWithoutTempFolder(ProxyCam, rig));
+    }
+
+    [Fact]
     public void CameraWithoutEventTimesOut()
     {
         using var rig = new Rig(Rig.Camera("Nikon D750", "3012345", "04b0", "0441", "noevent"));

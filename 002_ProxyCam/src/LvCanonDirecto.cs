@@ -347,6 +347,8 @@ internal static class LvCanonDirecto
                     else break;
                 }
             }
+            // El tiempo o el aborto cortaron el barrido tras un paso que no mejoró: se deshace.
+            if (sinMejora == 1) Paso(-dir, tam);
             _ultimaDir = dir;
             // Ajuste fino con pasos pequeños alrededor del punto alcanzado.
             if (Environment.TickCount - t0 < limiteMs && !Abortar)

@@ -84,11 +84,13 @@ namespace ProxyCam
 					else { _commandQueue.Enqueue(line); _hayOrden.Set(); }
 				}
 				Console.WriteLine("DEBUG: ReadInputLoop exited - stdin closed or null received");
+				// End of input stops Main once the commands already queued have run.
+				_commandQueue.Enqueue("exit"); _hayOrden.Set();
 			}
 			catch (Exception ex)
 			{
 				Console.WriteLine($"DEBUG: ReadInputLoop exception: {ex.Message}");
-				// Only a read exception stops Main; end of input just ends this loop.
+				// A read exception stops Main at once.
 				_running = false;
 			}
 		}
@@ -183,7 +185,8 @@ namespace ProxyCam
 				else if (cmd == "liveview_af")
 				{
 					int tiempoAF = 4500;
-					if (parts.Length >= 2) int.TryParse(parts[1], out tiempoAF);
+					// A first argument that is not a number keeps the default.
+					if (parts.Length >= 2 && int.TryParse(parts[1], out int t)) tiempoAF = t;
 					LvCanonDirecto.PonerZona(parts, 2);
 					// The finally call to PonerZona runs even when autofocus throws.
 					try { Console.WriteLine(LvCanonDirecto.AutoEnfoque(tiempoAF)); }
@@ -192,7 +195,7 @@ namespace ProxyCam
 				else if (cmd == "liveview_af_rapido")
 				{
 					int tiempoAF = 1800;
-					if (parts.Length >= 2) int.TryParse(parts[1], out tiempoAF);
+					if (parts.Length >= 2 && int.TryParse(parts[1], out int t)) tiempoAF = t;
 					LvCanonDirecto.PonerZona(parts, 2);
 					try { Console.WriteLine(LvCanonDirecto.AutoEnfoqueRapido(tiempoAF)); }
 					finally { LvCanonDirecto.PonerZona(parts, 99); }
@@ -244,8 +247,7 @@ namespace ProxyCam
 
 		private static void DoSet(string prop, string val)
 		{
-			// With no camera this returns without printing any reply.
-			if (_camera == null) return;
+			if (_camera == null) { Console.WriteLine("ERROR: No camera connected"); return; }
 			try
 			{
 				prop = prop.ToLower();
@@ -657,7 +659,7 @@ namespace ProxyCam
 					Console.WriteLine("DEBUG: Transfer Error: " + ex.Message);
 					// A failed transfer still sets _captured below, so DoCapture stops waiting.
 					// _lastCapturedFile then holds the camera's own file name rather than a temp
-					// path.
+					// path, and DoCapture reports an error unless that file exists.
 					_lastCapturedFile = eventArgs.FileName;
 				}
 
@@ -771,6 +773,8 @@ namespace ProxyCam
 					{
 						return mtpResult;
 					}
+					// The command's new picture is looked for as in the flat enumeration.
+					WpdCollectAllImages(content, properties, "DEVICE", jpegs, 4);
 				}
 
 				if (jpegs.Count == 0)
@@ -939,8 +943,10 @@ namespace ProxyCam
 					Console.WriteLine($"DEBUG: WPD - Found image (by type): {fallbackName} id={childId}");
 				}
 
-				// Recurse into sub-folders (DCIM, 100PHOTOS, etc.)
-				if (children.Count > 0) // container
+				// Recurse into sub-folders (DCIM, 100PHOTOS, etc.): the child is a container, as in
+				// WpdFindFolder, or of unknown type.
+				if (childType == new Guid("27E2E392-A111-48E0-AB0C-E17705A05F85") || childType == new Guid("99ED0160-17FF-4C44-9D98-1D7A6F941921") ||
+				    childType == new Guid("23F05BBC-15DE-4C2A-A55B-A9AF5CE412EF") || childType == Guid.Empty)
 				{
 					WpdCollectAllImages(content, properties, childId, results, maxDepth - 1);
 				}
@@ -1318,9 +1324,13 @@ namespace ProxyCam
 					// becomes that file under the working folder.
 					try { if (!Path.IsPathRooted(fullPath)) fullPath = Path.GetFullPath(fullPath); } catch { }
 
-					// With no target path, or when the captured file is missing, the reply is
-					// SUCCESS with fullPath unchanged.
-					if (!string.IsNullOrEmpty(targetPath) && File.Exists(fullPath))
+					// A missing captured file (a failed transfer or no path) is an error. With no
+					// target path, the reply is SUCCESS with fullPath unchanged.
+					if (!File.Exists(fullPath))
+					{
+						Console.WriteLine("CAPTURE_ERROR:File not found " + fullPath);
+					}
+					else if (!string.IsNullOrEmpty(targetPath))
 					{
 						bool moved = false;
 						int retry = 0;
