@@ -919,6 +919,10 @@ namespace ProxyCam
 
 			var children = WpdEnumChildren(content, parentId);
 			Guid adjustType2 = new Guid("EF2107D5-A52A-4243-A26B-62D4176D7603"); // WPD_CONTENT_TYPE_IMAGE
+			// The container types that WpdFindFolder searches.
+			Guid type = new Guid("27E2E392-A111-48E0-AB0C-E17705A05F85"); // WPD_CONTENT_TYPE_FOLDER
+			Guid type2 = new Guid("99ED0160-17FF-4C44-9D98-1D7A6F941921");
+			Guid type3 = new Guid("23F05BBC-15DE-4C2A-A55B-A9AF5CE412EF");
 			foreach (string childId in children)
 			{
 
@@ -945,8 +949,7 @@ namespace ProxyCam
 
 				// Recurse into sub-folders (DCIM, 100PHOTOS, etc.): the child is a container, as in
 				// WpdFindFolder, or of unknown type.
-				if (childType == new Guid("27E2E392-A111-48E0-AB0C-E17705A05F85") || childType == new Guid("99ED0160-17FF-4C44-9D98-1D7A6F941921") ||
-				    childType == new Guid("23F05BBC-15DE-4C2A-A55B-A9AF5CE412EF") || childType == Guid.Empty)
+				if (childType == type || childType == type2 || childType == type3 || childType == Guid.Empty)
 				{
 					WpdCollectAllImages(content, properties, childId, results, maxDepth - 1);
 				}
