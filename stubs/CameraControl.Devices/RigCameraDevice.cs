@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using CameraControl.Devices.Classes;
@@ -20,7 +21,8 @@ namespace CameraControl.Devices.Others
         private bool _captureInSdRam = true;
         private bool _liveView;
         private int _number, _frame;
-        private readonly HashSet<object> _released = new HashSet<object>();
+        // Keyed by the handle object itself, and weakly: a released handle is not kept alive.
+        private readonly ConditionalWeakTable<object, object> _released = new ConditionalWeakTable<object, object>();
 
         internal RigCameraDevice(RigCamera rig)
         {
@@ -131,13 +133,13 @@ namespace CameraControl.Devices.Others
         public void TransferFile(object handle, string path)
         {
             CheckConnected();
-            if (_released.Contains(handle)) throw new InvalidOperationException("The handle was released");
+            if (_released.TryGetValue(handle, out _)) throw new InvalidOperationException("The handle was released");
             if (handle is byte[] data) File.WriteAllBytes(path, data);
             else File.Copy((string)handle, path, true);
         }
 
         /// <summary>Lets the handle go: it can no longer be transferred.</summary>
-        public void ReleaseResurce(object handle) { _released.Add(handle); }
+        public void ReleaseResurce(object handle) { _released.GetValue(handle, h => null); }
 
         public void StartLiveView() { CheckConnected(); _liveView = true; }
 
