@@ -839,9 +839,9 @@ namespace ProxyCam
 			foreach (string childId in children)
 			{
 
-				Guid type = new Guid("27E2E392-A111-48E0-AB0C-E17705A05F85"); // WPD_CONTENT_TYPE_FOLDER
-				Guid type2 = new Guid("99ED0160-17FF-4C44-9D98-1D7A6F941921");
-				Guid type3 = new Guid("23F05BBC-15DE-4C2A-A55B-A9AF5CE412EF");
+				Guid folderType = new Guid("27E2E392-A111-48E0-AB0C-E17705A05F85"); // WPD_CONTENT_TYPE_FOLDER
+				Guid functionalObjectType = new Guid("99ED0160-17FF-4C44-9D98-1D7A6F941921");
+				Guid storageType = new Guid("23F05BBC-15DE-4C2A-A55B-A9AF5CE412EF");
 
 				string name = WpdGetStringProp(properties, childId, new Guid("EF6B490D-5CD8-437A-AFFC-DA8B60EE4A3C"), 4);
 				Guid childType = WpdGetGuidProp(properties, childId, new Guid("EF6B490D-5CD8-437A-AFFC-DA8B60EE4A3C"), 7);
@@ -853,7 +853,7 @@ namespace ProxyCam
 				}
 
 				// Unknown type (Guid.Empty) is searched too
-				bool isCollection = (childType == type || childType == type2 || childType == type3 ||
+				bool isCollection = (childType == folderType || childType == functionalObjectType || childType == storageType ||
 				                     childType == Guid.Empty);
 				// WpdGetGuidProp returns Guid.Empty on any failure, so objects whose type cannot
 				// be read are still searched.
@@ -878,13 +878,12 @@ namespace ProxyCam
 			foreach (string childId in children)
 			{
 
-				Guid type = new Guid("27E2E392-A111-48E0-AB0C-E17705A05F85"); // WPD_CONTENT_TYPE_FOLDER
-				Guid type2 = new Guid("EF2107D5-A52A-4243-A26B-62D4176D7603"); // WPD_CONTENT_TYPE_IMAGE
+				Guid folderType = new Guid("27E2E392-A111-48E0-AB0C-E17705A05F85"); // WPD_CONTENT_TYPE_FOLDER
 				Guid childType = WpdGetGuidProp(properties, childId, new Guid("EF6B490D-5CD8-437A-AFFC-DA8B60EE4A3C"), 7);
 
 				// Only the exact folder type is recursed into. Every other object, image type
 				// included, is treated as a leaf and judged by its name.
-				if (childType == type)
+				if (childType == folderType)
 				{
 					// Subfolder — recurse into it
 					WpdCollectJpegs(content, properties, childId, results);
@@ -918,11 +917,11 @@ namespace ProxyCam
 			if (maxDepth <= 0) return;
 
 			var children = WpdEnumChildren(content, parentId);
-			Guid adjustType2 = new Guid("EF2107D5-A52A-4243-A26B-62D4176D7603"); // WPD_CONTENT_TYPE_IMAGE
+			Guid imageType = new Guid("EF2107D5-A52A-4243-A26B-62D4176D7603"); // WPD_CONTENT_TYPE_IMAGE
 			// The container types that WpdFindFolder searches.
-			Guid type = new Guid("27E2E392-A111-48E0-AB0C-E17705A05F85"); // WPD_CONTENT_TYPE_FOLDER
-			Guid type2 = new Guid("99ED0160-17FF-4C44-9D98-1D7A6F941921");
-			Guid type3 = new Guid("23F05BBC-15DE-4C2A-A55B-A9AF5CE412EF");
+			Guid folderType = new Guid("27E2E392-A111-48E0-AB0C-E17705A05F85"); // WPD_CONTENT_TYPE_FOLDER
+			Guid functionalObjectType = new Guid("99ED0160-17FF-4C44-9D98-1D7A6F941921");
+			Guid storageType = new Guid("23F05BBC-15DE-4C2A-A55B-A9AF5CE412EF");
 			foreach (string childId in children)
 			{
 
@@ -939,7 +938,7 @@ namespace ProxyCam
 					results.Add(new string[] { childId, name });
 					Console.WriteLine($"DEBUG: WPD - Found image: {name} id={childId}");
 				}
-				else if (childType == adjustType2)
+				else if (childType == imageType)
 				{
 					// Content type says image — use a generated name if none was found
 					string fallbackName = name ?? $"image_{childId}.jpg";
@@ -949,7 +948,7 @@ namespace ProxyCam
 
 				// Recurse into sub-folders (DCIM, 100PHOTOS, etc.): the child is a container, as in
 				// WpdFindFolder, or of unknown type.
-				if (childType == type || childType == type2 || childType == type3 || childType == Guid.Empty)
+				if (childType == folderType || childType == functionalObjectType || childType == storageType || childType == Guid.Empty)
 				{
 					WpdCollectAllImages(content, properties, childId, results, maxDepth - 1);
 				}
