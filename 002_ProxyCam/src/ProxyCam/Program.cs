@@ -397,12 +397,12 @@ namespace ProxyCam
 			// sólo si algo se conectó.
 			if (_manager.ConnectedDevices.Count > 0) { Thread.Sleep(300); System.Windows.Forms.Application.DoEvents(); }
 
-			bool nativoCanon = false;
+			bool nativoNikonCanon = false;
 			foreach (var cam0 in _manager.ConnectedDevices)
 			{
 				Console.WriteLine($"CAMERA:{cam0.DeviceName}|{cam0.SerialNumber}");
 				string dn0 = (cam0.DeviceName ?? "").ToLower();
-				if (dn0.Contains("nikon") || dn0.Contains("canon")) nativoCanon = true;
+				if (dn0.Contains("nikon") || dn0.Contains("canon")) nativoNikonCanon = true;
 			}
 
 			// Si DigiCamControl ya ve una Nikon o Canon no se busca por WPD.
@@ -410,7 +410,7 @@ namespace ProxyCam
 			//   - Nikon -> vendor 04B0
 			//   - Canon -> vendor 04A9
 			//   - Sony  -> vendor 054C
-			if (!nativoCanon)
+			if (!nativoNikonCanon)
 			{
 				try
 				{
@@ -532,14 +532,14 @@ namespace ProxyCam
 				// _manager_CameraConnected attach the handler.
 				_camera.PhotoCaptured += _camera_PhotoCaptured;
 
-				string cameName = (_camera.DeviceName ?? "").ToLower();
+				string cameraName = (_camera.DeviceName ?? "").ToLower();
 				// _isFuji and _isSony are set only here, because _manager_CameraConnected uses
 				// locals. DoCapture's brand checks therefore reflect the last DoConnect.
-				_isFuji  = cameName.Contains("fuji") || cameName.Contains("x-h") || cameName.Contains("x-t") || cameName.Contains("x-s");
-				_isSony  = cameName.Contains("sony") || cameName.Contains("ilce") || cameName.Contains("a7") ||
-				           cameName.Contains("alpha");
-				bool isOldCanon = cameName.Contains("500d") || cameName.Contains("1000d") || cameName.Contains("rebel");
-				bool isOldNikon = IsOldNikon(cameName);
+				_isFuji  = cameraName.Contains("fuji") || cameraName.Contains("x-h") || cameraName.Contains("x-t") || cameraName.Contains("x-s");
+				_isSony  = cameraName.Contains("sony") || cameraName.Contains("ilce") || cameraName.Contains("a7") ||
+				           cameraName.Contains("alpha");
+				bool isOldCanon = cameraName.Contains("500d") || cameraName.Contains("1000d") || cameraName.Contains("rebel");
+				bool isOldNikon = IsOldNikon(cameraName);
 
 				// Fuji y Sony: la foto va a la tarjeta SD; si no llega el evento se descarga por WPD.
 				if (_isFuji || _isSony)
@@ -577,14 +577,14 @@ namespace ProxyCam
 			_camera.PhotoCaptured -= _camera_PhotoCaptured;
 			_camera.PhotoCaptured += _camera_PhotoCaptured;
 
-			string cameName = (_camera.DeviceName ?? "").ToLower();
-			bool isFuji = cameName.Contains("fuji") || cameName.Contains("x-h") || cameName.Contains("x-t") || cameName.Contains("x-s");
-			bool isSony2 = cameName.Contains("sony") || cameName.Contains("ilce") || cameName.Contains("a7") ||
-			               cameName.Contains("alpha");
-			bool isOldCanon = cameName.Contains("500d") || cameName.Contains("1000d") || cameName.Contains("rebel");
-			bool isOldNikon = IsOldNikon(cameName);
+			string cameraName = (_camera.DeviceName ?? "").ToLower();
+			bool isFuji = cameraName.Contains("fuji") || cameraName.Contains("x-h") || cameraName.Contains("x-t") || cameraName.Contains("x-s");
+			bool isSony = cameraName.Contains("sony") || cameraName.Contains("ilce") || cameraName.Contains("a7") ||
+			               cameraName.Contains("alpha");
+			bool isOldCanon = cameraName.Contains("500d") || cameraName.Contains("1000d") || cameraName.Contains("rebel");
+			bool isOldNikon = IsOldNikon(cameraName);
 
-			if (isFuji || isSony2)
+			if (isFuji || isSony)
 			{
 				// Fuji/Sony: guardar en la tarjeta SD.
 				try { _camera.CaptureInSdRam = false; } catch { }
@@ -693,7 +693,7 @@ namespace ProxyCam
 				string[] devices = new string[devCount];
 				manager.GetDevices(devices, ref devCount);
 
-				string fujiId = null;
+				string deviceId = null;
 				// The first ID containing either vendor code wins. When none matches, a lone
 				// device is used whatever its vendor; with several, the method gives up.
 				for (int i = 0; i < devCount; i++)
@@ -702,12 +702,12 @@ namespace ProxyCam
 					if (devId != null && (devId.IndexOf("04CB", StringComparison.OrdinalIgnoreCase) >= 0 ||
 					    devId.IndexOf("054C", StringComparison.OrdinalIgnoreCase) >= 0)) // Fuji = 04CB, Sony = 054C
 					{
-						fujiId = devId;
+						deviceId = devId;
 						break;
 					}
 				}
 
-				if (fujiId == null)
+				if (deviceId == null)
 				{
 					Console.WriteLine("DEBUG: WPD - No Fuji/Sony device found. Trying all devices...");
 					for (int i = 0; i < devCount; i++)
@@ -715,14 +715,14 @@ namespace ProxyCam
 
 					if (devCount == 1)
 					{
-						fujiId = devices[0];
-						Console.WriteLine($"DEBUG: WPD - Using single available device: {fujiId}");
+						deviceId = devices[0];
+						Console.WriteLine($"DEBUG: WPD - Using single available device: {deviceId}");
 					}
 					else
 						return null;
 				}
 
-				Console.WriteLine($"DEBUG: WPD - Found Fujifilm device: {fujiId}");
+				Console.WriteLine($"DEBUG: WPD - Found Fujifilm device: {deviceId}");
 
 				// 2. Open device with client information
 				PortableDeviceClass device = new PortableDeviceClass();
@@ -733,7 +733,7 @@ namespace ProxyCam
 				clientInfo.SetUnsignedIntegerValue(ref pkTid, 1);
 				_tagpropertykey pkPid; pkPid.fmtid = new Guid("204D9F0C-2292-4080-9F42-40664E70F859"); pkPid.pid = 8;
 				clientInfo.SetUnsignedIntegerValue(ref pkPid, 2);
-				device.Open(fujiId, clientInfo);
+				device.Open(deviceId, clientInfo);
 				Console.WriteLine("DEBUG: WPD - Device opened");
 
 				// The finally closes the device on every return below, the early ones included.
@@ -1216,12 +1216,12 @@ namespace ProxyCam
 						_camera.CapturePhoto();
 					}
 				}
-				catch (Exception exFuji)
+				catch (Exception ex)
 				{
 					// Sony: a failing CapturePhoto is tolerated; the WPD fallback follows.
 					if (_isSony)
 					{
-						Console.WriteLine($"DEBUG: CapturePhoto failed for Sony (expected): {exFuji.Message}");
+						Console.WriteLine($"DEBUG: CapturePhoto failed for Sony (expected): {ex.Message}");
 						Console.WriteLine("DEBUG: Will proceed to WPD fallback...");
 						primerIntentoOk = false;  // Mark that first attempt failed
 					}
