@@ -388,24 +388,22 @@ internal static class LvCanonDirecto
             if (!ok) { dir = -dir; ok = Lado(dir, 2, fin, ref mejor, ref n); }
             if (ok) _ultimaDir = dir;
             // The fine pass only runs if more than 800 ms are left.
-            if (fin - Environment.TickCount > 800) { bool a = Lado(1, 1, fin, ref mejor, ref n); if (!a) Lado(-1, 1, fin, ref mejor, ref n); }
+            if (fin - Environment.TickCount > 800) { if (!Lado(1, 1, fin, ref mejor, ref n)) Lado(-1, 1, fin, ref mejor, ref n); }
             double m1 = Medir();
             // Resetting mejor to the current reading lets the retry accept any gain over where the
             // lens actually is, instead of over a peak it has drifted away from.
             if (m1 < mejor * 0.9 && fin - Environment.TickCount > 450) { mejor = m1; if (!Lado(1, 1, fin, ref mejor, ref n)) Lado(-1, 1, fin, ref mejor, ref n); m1 = Medir(); }
-            string resultado = "LV_AF_OK inicio=" + m0.ToString("F0") + " fin=" + m1.ToString("F0") + " ms=" + (Environment.TickCount - t0) + " pasos=" + n;
-            return resultado;
+            return "LV_AF_OK inicio=" + m0.ToString("F0") + " fin=" + m1.ToString("F0") + " ms=" + (Environment.TickCount - t0) + " pasos=" + n;
         }
         catch (Exception ex) { return "LV_AF_ERR:" + ex.Message; }
     }
 
     /// <summary>Recorre un lado mientras el presupuesto lo permita y la nitidez mejore,
     /// deshaciendo al final los pasos que no mejoraron. Devuelve si algún paso fue bueno.</summary>
-    private static bool Lado(int dir, int tam0, int fin, ref double mejor, ref int pasos)
+    private static bool Lado(int dir, int tam, int fin, ref double mejor, ref int pasos)
     {
         List<int> dados = new List<int>();
         int mi = 0;                            // pasos ya aceptados
-        int tam = tam0;
         bool cambiado = false;
         while (true)
         {

@@ -323,31 +323,31 @@ namespace ProxyCam
 				if (_camera.IsoNumber != null && _camera.IsoNumber.Values != null)
 				{
 					Console.Write("ISO:");
-					foreach (var v in _camera.IsoNumber.Values) { string s = v; Console.Write(s + ","); }
+					foreach (var v in _camera.IsoNumber.Values) { Console.Write(v + ","); }
 					Console.WriteLine();
 				}
 				if (_camera.ShutterSpeed != null && _camera.ShutterSpeed.Values != null)
 				{
 					Console.Write("SHUTTER:");
-					foreach (var v in _camera.ShutterSpeed.Values) { string s = v; Console.Write(s + ","); }
+					foreach (var v in _camera.ShutterSpeed.Values) { Console.Write(v + ","); }
 					Console.WriteLine();
 				}
 				if (_camera.FNumber != null && _camera.FNumber.Values != null)
 				{
 					Console.Write("APERTURE:");
-					foreach (var v in _camera.FNumber.Values) { string s = v; Console.Write(s + ","); }
+					foreach (var v in _camera.FNumber.Values) { Console.Write(v + ","); }
 					Console.WriteLine();
 				}
 				if (_camera.WhiteBalance != null && _camera.WhiteBalance.Values != null)
 				{
 					Console.Write("WB:");
-					foreach (var v in _camera.WhiteBalance.Values) { string s = v; Console.Write(s + ","); }
+					foreach (var v in _camera.WhiteBalance.Values) { Console.Write(v + ","); }
 					Console.WriteLine();
 				}
 				if (_camera.CompressionSetting != null && _camera.CompressionSetting.Values != null)
 				{
 					Console.Write("COMPRESSION:");
-					foreach (var v in _camera.CompressionSetting.Values) { string s = v; Console.Write(s + ","); }
+					foreach (var v in _camera.CompressionSetting.Values) { Console.Write(v + ","); }
 					Console.WriteLine();
 				}
 				Console.WriteLine("OPTIONS_END");
@@ -1196,8 +1196,6 @@ namespace ProxyCam
 			try
 			{
 				// Salta el autoenfoque si se acaba de enfocar (menos de 60 s), salvo en Sony y Fuji.
-
-				bool primerIntentoOk = true;
 				try
 				{
 					// The focus stamp is cleared before shooting, so it is used only once. Focus
@@ -1223,7 +1221,6 @@ namespace ProxyCam
 					{
 						Console.WriteLine($"DEBUG: CapturePhoto failed for Sony (expected): {ex.Message}");
 						Console.WriteLine("DEBUG: Will proceed to WPD fallback...");
-						primerIntentoOk = false;  // Mark that first attempt failed
 					}
 					else throw;  // Re-throw for non-Sony cameras
 				}
